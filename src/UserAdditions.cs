@@ -127,7 +127,7 @@ namespace TelvaLia.DBClass
                 {
                     DateTime Timenow = DateTime.Now;
                     DateTime DBTime = Convert.ToDateTime(obj["AccessTime"]);
-                    result = DateTime.Compare(Timenow, DBTime);
+                    result = (int)(Timenow - DBTime).TotalMinutes;
                 }
                 if (result > Sessiontime)
                 {
@@ -229,7 +229,7 @@ namespace TelvaLia.DBClass
                 sqlConn.Open();
                 Guid guidRId = (new Guid(Roleid.Trim()));
                 Guid guidUserId = (new Guid(UserId.Trim()));
-                SqlCommand st = new SqlCommand("Insert into tUserRoles(RoleId,UserID) Values(' " + guidRId + "','" + guidUserId + "')", sqlConn);
+                SqlCommand st = new SqlCommand("Insert into tUserRoles(RoleId,UserID) Values('" + guidRId + "','" + guidUserId + "')", sqlConn);
                 st.ExecuteNonQuery();
                 sqlConn.Close();
                 return true;
@@ -287,7 +287,7 @@ namespace TelvaLia.DBClass
                 sqlConn.Open();
                 Guid guidRId = (new Guid(ModuleId.Trim()));
                 Guid guidUserId = (new Guid(PageId.Trim()));
-                SqlCommand st = new SqlCommand("Insert into tModuleDetails(ModuleID,PageID) Values(' " + guidRId + "','" + guidUserId + "')", sqlConn);
+                SqlCommand st = new SqlCommand("Insert into tModuleDetails(ModuleID,PageID) Values('" + guidRId + "','" + guidUserId + "')", sqlConn);
                 st.ExecuteNonQuery();
                 sqlConn.Close();
                 return true;
