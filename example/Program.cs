@@ -32,7 +32,7 @@ namespace TelvaLia.DBClass.Example
             Console.WriteLine("modules and pages: " + users.GetRolebasedModulePages(userId, string.Empty).OuterXml);
         }
 
-        // The class lists no modules or pages, so their ids are read here.
+        // The id of the row that has that name.
         private static string Id(string sql, string name)
         {
             using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["eVidhanDb"].ConnectionString))

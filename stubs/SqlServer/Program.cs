@@ -53,11 +53,10 @@ class Session(NetworkStream stream, SqliteConnection db)
                     default: throw new NotSupportedException("TDS packet type " + type);
                 }
                 Send(((MemoryStream)reply.BaseStream).ToArray());
-                if (type == 0x10) packetSize = BitConverter.ToInt32(data, 8);
             }
         }
-        catch (EndOfStreamException) { }
         catch (IOException) { }
+        catch (NotSupportedException e) { Console.Error.WriteLine(e.Message); }
         finally { stream.Dispose(); }
     }
 
@@ -103,7 +102,7 @@ class Session(NetworkStream stream, SqliteConnection db)
         w.Write((byte)0x02); // encryption not supported
     }
 
-    static void Login(BinaryWriter w, byte[] login)
+    void Login(BinaryWriter w, byte[] login)
     {
         w.Write((byte)0xE3); // ENVCHANGE: collation
         w.Write((ushort)(3 + Collation.Length));
@@ -111,7 +110,8 @@ class Session(NetworkStream stream, SqliteConnection db)
         w.Write((byte)Collation.Length);
         w.Write(Collation);
         w.Write((byte)0);
-        var size = BitConverter.ToInt32(login, 8).ToString(CultureInfo.InvariantCulture);
+        packetSize = BitConverter.ToInt32(login, 8); // the login reply is smaller than any packet size
+        var size = packetSize.ToString(CultureInfo.InvariantCulture);
         w.Write((byte)0xE3); // ENVCHANGE: packet size, as the client asked
         w.Write((ushort)(3 + size.Length * 2));
         w.Write((byte)4);
