@@ -12,9 +12,9 @@ namespace TelvaLia.DBClass
 
         public bool InsertDept(string Deptcode, string Deptname)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Insert into mdepartment(DeptId,DeptName) Values(@DeptId, @DeptName)", sqlConn);
                 st.Parameters.AddWithValue("@DeptId", Deptcode ?? string.Empty);
@@ -25,6 +25,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -36,9 +37,9 @@ namespace TelvaLia.DBClass
         /// <returns></returns>
         public bool DeleteDepartment(string Deptcode)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Delete from  mdepartment  where deptid = @DeptId", sqlConn);
                 st.Parameters.AddWithValue("@DeptId", Deptcode ?? string.Empty);
@@ -48,6 +49,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -69,9 +71,9 @@ namespace TelvaLia.DBClass
 
         public bool InsertUser(string FirstName, string LastName, string UserName, string password, string Deptcode, string Aadarno)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Insert into mUsers(FirstName,LastName,UserName,password,DeptId,AadarId) Values(@FirstName, @LastName, @UserName, @Password, @DeptId, @AadarId)", sqlConn);
                 st.Parameters.AddWithValue("@FirstName", " " + FirstName);
@@ -86,6 +88,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -129,6 +132,7 @@ namespace TelvaLia.DBClass
                     DateTime DBTime = Convert.ToDateTime(obj["AccessTime"]);
                     result = (int)(Timenow - DBTime).TotalMinutes;
                 }
+                sqlConn.Close();
                 if (result > Sessiontime)
                 {
                     sqlConnupdatetime.Open();
@@ -166,9 +170,9 @@ namespace TelvaLia.DBClass
         /// <returns></returns>
         public bool InsertRole(string RoleName, string Description)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Insert into mRoles(RoleName,Description) Values(@RoleName, @Description)", sqlConn);
                 st.Parameters.AddWithValue("@RoleName", " " + RoleName);
@@ -179,6 +183,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -190,9 +195,9 @@ namespace TelvaLia.DBClass
         /// <returns></returns>
         public bool DeleteRole(string RoleName)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Delete from  mRoles  where RoleName = @RoleName", sqlConn);
                 st.Parameters.AddWithValue("@RoleName", " " + RoleName);
@@ -202,6 +207,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -223,9 +229,9 @@ namespace TelvaLia.DBClass
 
         public bool InsertUserRole(string UserId, string Roleid)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 Guid guidRId = (new Guid(Roleid.Trim()));
                 Guid guidUserId = (new Guid(UserId.Trim()));
@@ -236,15 +242,16 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
 
         public bool InsertModule(string ModuleName)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Insert into mModule(ModuleName) Values(@ModuleName)", sqlConn);
                 st.Parameters.AddWithValue("@ModuleName", " " + ModuleName);
@@ -254,15 +261,16 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
 
         public bool InsertPage(string PageName, string Area, string Controller, string action)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 SqlCommand st = new SqlCommand("Insert into mpage(PageName,Area,Controller,action) Values(@PageName, @Area, @Controller, @Action)", sqlConn);
                 st.Parameters.AddWithValue("@PageName", " " + PageName);
@@ -275,15 +283,16 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
 
         public bool InsertModulePage(string ModuleId, string PageId)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 Guid guidRId = (new Guid(ModuleId.Trim()));
                 Guid guidUserId = (new Guid(PageId.Trim()));
@@ -294,15 +303,16 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
 
         public bool InsertMenu(string menuname, string Parentid, string action)
         {
+            SqlConnection sqlConn = new SqlConnection(connectionString);
             try
             {
-                SqlConnection sqlConn = new SqlConnection(connectionString);
                 sqlConn.Open();
                 Guid guidparent = (new Guid(Parentid));
                 SqlCommand st = new SqlCommand("Insert into mMenu(MenuName,ParentId,action) Values(@MenuName,'" + guidparent + "', @Action )", sqlConn);
@@ -314,6 +324,7 @@ namespace TelvaLia.DBClass
             }
             catch
             {
+                sqlConn.Close();
                 return false;
             }
         }
@@ -344,7 +355,7 @@ namespace TelvaLia.DBClass
             xmlDoc.InsertBefore(xmldecl, xmlDoc.DocumentElement);
             try
             {
-                xmlDoc.LoadXml("<lngs/>");
+                xmlDoc.AppendChild(xmlDoc.CreateElement("lngs"));
                 SqlConnection sqlConn = new SqlConnection(connectionString);
                 SqlConnection sqlConnDefaultLang = new SqlConnection(connectionString);
                 sqlConnDefaultLang.Open();
@@ -460,7 +471,7 @@ namespace TelvaLia.DBClass
                     {
                         st = new SqlCommand("select mRoles.roleid,mRoles.rolename from mRoles where mroles.Requiredlogin=0", sqlConn);
                     }
-                    if (Userid != Guid.Empty && Languageid != Guid.Empty)
+                    if (Userid != Guid.Empty)
                     {
                         st = new SqlCommand("select mUsers.userid,mUsers.Username,mRoles.roleid,mRoles.rolename from mUsers,mRoles,tUserRoles where musers.userid =tuserroles.UserID and mroles.RoleId=tUserRoles.Roleid and musers.userid ='" + Userid + "'", sqlConn);
                     }
@@ -558,6 +569,9 @@ namespace TelvaLia.DBClass
                         ParentElement.AppendChild(RoleElement);
                     }
                 }
+                sqlConn.Close();
+                sqlConnModules.Close();
+                sqlConnPages.Close();
                 document.AppendChild(ParentElement);
                 return document;
             }

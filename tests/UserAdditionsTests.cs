@@ -56,6 +56,10 @@ namespace TelvaLia.DBClass.Tests
             var page = (XmlElement)module.SelectSingleNode("Pages/Page");
             Assert.Equal(pageId, page.GetAttribute("PageId"));
             Assert.Equal("/Reports/Month/Show", page.GetAttribute("PageUrl"));
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.Equal("editor", users.GetRolebasedModulePages(ids[0], string.Empty).DocumentElement.GetAttribute("UserName"));
+            }
         }
 
         [Fact]
@@ -76,6 +80,8 @@ namespace TelvaLia.DBClass.Tests
             Assert.Equal(topId, top.GetAttribute("id"));
             Assert.Equal("Start", top.GetAttribute("text"));
             Assert.Equal(" News", ((XmlElement)top.SelectSingleNode("menuitem")).GetAttribute("text"));
+            menu.LoadXml(users.GetRolebasedMenu(ids[0], string.Empty));
+            Assert.Equal(" Home", menu.SelectSingleNode("/Menu/menuitem/@text").Value);
         }
 
         [Fact]
@@ -98,7 +104,11 @@ namespace TelvaLia.DBClass.Tests
             Sql("insert into LoginLogDetails (SessionID, AccessTime) values (@p0, @p1)", fresh, DateTime.Now.AddMinutes(-5).ToString());
             Sql("insert into LoginLogDetails (SessionID, AccessTime) values (@p0, @p1)", idle, DateTime.Now.AddMinutes(-30).ToString());
 
-            Assert.False(users.CheckSessionTime(fresh));
+            for (int i = 0; i < 11; i++)
+            {
+                Assert.False(users.CheckSessionTime(fresh));
+            }
+
             var accessTime = Convert.ToDateTime(Sql("select AccessTime from LoginLogDetails where SessionID = @p0", fresh));
             Assert.True(DateTime.Now - accessTime < TimeSpan.FromMinutes(1));
             Assert.True(users.CheckSessionTime(idle));
