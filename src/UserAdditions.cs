@@ -294,9 +294,9 @@ namespace TelvaLia.DBClass
             try
             {
                 sqlConn.Open();
-                Guid guidRId = (new Guid(ModuleId.Trim()));
-                Guid guidUserId = (new Guid(PageId.Trim()));
-                SqlCommand st = new SqlCommand("Insert into tModuleDetails(ModuleID,PageID) Values('" + guidRId + "','" + guidUserId + "')", sqlConn);
+                Guid guidModuleId = (new Guid(ModuleId.Trim()));
+                Guid guidPageId = (new Guid(PageId.Trim()));
+                SqlCommand st = new SqlCommand("Insert into tModuleDetails(ModuleID,PageID) Values('" + guidModuleId + "','" + guidPageId + "')", sqlConn);
                 st.ExecuteNonQuery();
                 sqlConn.Close();
                 return true;
