@@ -125,11 +125,11 @@ namespace TelvaLia.DBClass
                 {
                     int.TryParse(Timeval, out Sessiontime);
                 }
-                var obj = st.ExecuteReader();
-                if (obj.Read())
+                var objReader = st.ExecuteReader();
+                if (objReader.Read())
                 {
                     DateTime Timenow = DateTime.Now;
-                    DateTime DBTime = Convert.ToDateTime(obj["AccessTime"]);
+                    DateTime DBTime = Convert.ToDateTime(objReader["AccessTime"]);
                     result = (int)(Timenow - DBTime).TotalMinutes;
                 }
                 sqlConn.Close();
@@ -436,11 +436,11 @@ namespace TelvaLia.DBClass
             var st = new SqlCommand("select TextValue from LanguageText where LanguageText.TextId='" + Id + "' and LanguageText.LanguageId='" + LanguageId + "' and LanguageText.PageName = @PageName", sqlConn);
             st.Parameters.AddWithValue("@PageName", Type ?? string.Empty);
             sqlConn.Open();
-            var obj = st.ExecuteReader();
+            var objReader = st.ExecuteReader();
             var menuText = string.Empty;
-            if (obj.Read())
+            if (objReader.Read())
             {
-                menuText = obj["TextValue"].ToString();
+                menuText = objReader["TextValue"].ToString();
             }
             else
             {
@@ -476,10 +476,10 @@ namespace TelvaLia.DBClass
                         st = new SqlCommand("select mUsers.userid,mUsers.Username,mRoles.roleid,mRoles.rolename from mUsers,mRoles,tUserRoles where musers.userid =tuserroles.UserID and mroles.RoleId=tUserRoles.Roleid and musers.userid ='" + Userid + "'", sqlConn);
                     }
 
-                    var obj = st.ExecuteReader();
-                    if (obj.Read())
+                    var objReader = st.ExecuteReader();
+                    if (objReader.Read())
                     {
-                        Guid roleid = new Guid(obj["roleid"].ToString());
+                        Guid roleid = new Guid(objReader["roleid"].ToString());
 
 
                         SqlCommand st2 = new SqlCommand("select mMenu.MenuId, mMenu.MenuName,mMenu.action,mMenu.ActionType,mMenu.Actionvalue,mMenu.Controller,mMenu.Module from mMenu,tMenuRoleDetails where mMenu.MenuId =tMenuRoleDetails.MenuId and tMenuRoleDetails.Type='Role' and tMenuRoleDetails.RoledUser= '" + roleid + "' and mmenu.parentid='" + parentID + "' order by MenuOrder", sqlConnRole);
@@ -529,17 +529,17 @@ namespace TelvaLia.DBClass
                 sqlConnModules.Open();
                 sqlConnPages.Open();
                 var st = new SqlCommand("select mUsers.userid,mUsers.Username,mRoles.roleid,mRoles.rolename from mUsers,mRoles,tUserRoles where musers.userid =tuserroles.UserID and mroles.RoleId=tUserRoles.Roleid and musers.userid ='" + UserGuid + "'", sqlConn);
-                var obj = st.ExecuteReader();
+                var objReader = st.ExecuteReader();
                 XmlElement RoleElement = document.CreateElement("Role");
                 XmlNode Modules = document.CreateElement("Modules");
-                if (obj.Read())
+                if (objReader.Read())
                 {
-                    ParentElement.SetAttribute("Userid", obj["userid"].ToString());
-                    ParentElement.SetAttribute("UserName", (string)obj["Username"]);
+                    ParentElement.SetAttribute("Userid", objReader["userid"].ToString());
+                    ParentElement.SetAttribute("UserName", (string)objReader["Username"]);
 
-                    Guid roleid = new Guid(obj["roleid"].ToString());
-                    RoleElement.SetAttribute("RoleId", obj["roleid"].ToString());
-                    RoleElement.SetAttribute("RoleName", (string)obj["rolename"]);
+                    Guid roleid = new Guid(objReader["roleid"].ToString());
+                    RoleElement.SetAttribute("RoleId", objReader["roleid"].ToString());
+                    RoleElement.SetAttribute("RoleName", (string)objReader["rolename"]);
                     SqlCommand stRole = new SqlCommand("select mModule.Moduleid, mModule.ModuleName from mModule,tRoleDetails where mModule.ModuleId =tRoleDetails.ModuleID and tRoleDetails.Type='Role' and tRoleDetails.RoleIDUserid= '" + roleid + "'", sqlConnModules);
                     SqlDataAdapter da = new SqlDataAdapter();
                     da.SelectCommand = stRole;
