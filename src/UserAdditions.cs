@@ -115,7 +115,7 @@ namespace TelvaLia.DBClass
             var sqlConnupdatetime = new SqlConnection(connectionString);
             try
             {
-                Guid sessionGUID = new Guid(Sessionid.ToString());
+                Guid sessionGUID = new Guid(Sessionid);
                 sqlConn.Open();
                 var st = new SqlCommand("Select AccessTime from LoginLogDetails  where SessionID ='" + sessionGUID + "'", sqlConn);
                 int result = 0;
@@ -233,8 +233,8 @@ namespace TelvaLia.DBClass
             try
             {
                 sqlConn.Open();
-                Guid guidRId = (new Guid(Roleid.Trim()));
-                Guid guidUserId = (new Guid(UserId.Trim()));
+                Guid guidRId = new Guid(Roleid.Trim());
+                Guid guidUserId = new Guid(UserId.Trim());
                 SqlCommand st = new SqlCommand("Insert into tUserRoles(RoleId,UserID) Values('" + guidRId + "','" + guidUserId + "')", sqlConn);
                 st.ExecuteNonQuery();
                 sqlConn.Close();
@@ -294,8 +294,8 @@ namespace TelvaLia.DBClass
             try
             {
                 sqlConn.Open();
-                Guid guidModuleId = (new Guid(ModuleId.Trim()));
-                Guid guidPageId = (new Guid(PageId.Trim()));
+                Guid guidModuleId = new Guid(ModuleId.Trim());
+                Guid guidPageId = new Guid(PageId.Trim());
                 SqlCommand st = new SqlCommand("Insert into tModuleDetails(ModuleID,PageID) Values('" + guidModuleId + "','" + guidPageId + "')", sqlConn);
                 st.ExecuteNonQuery();
                 sqlConn.Close();
@@ -314,7 +314,7 @@ namespace TelvaLia.DBClass
             try
             {
                 sqlConn.Open();
-                Guid guidparent = (new Guid(Parentid));
+                Guid guidparent = new Guid(Parentid);
                 SqlCommand st = new SqlCommand("Insert into mMenu(MenuName,ParentId,action) Values(@MenuName,'" + guidparent + "', @Action )", sqlConn);
                 st.Parameters.AddWithValue("@MenuName", " " + menuname);
                 st.Parameters.AddWithValue("@Action", action ?? string.Empty);
@@ -375,10 +375,9 @@ namespace TelvaLia.DBClass
                 {
 
                     var Lang = xmlDoc.CreateElement("lng");
-                    var Blid = new Guid(row["id"].ToString());
                     Lang.SetAttribute("id", row["id"].ToString());
                     Lang.SetAttribute("name", row["languagetext"].ToString().Trim());
-                    xmlDoc.DocumentElement.AppendChild((Lang));
+                    xmlDoc.DocumentElement.AppendChild(Lang);
 
                 }
                 sqlConnDefaultLang.Close();
